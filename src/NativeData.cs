@@ -81,19 +81,56 @@ namespace TIBCO.Rendezvous
 		F64 = 25,
 		IPPort16 = 26,
 		IPAddr32 = 27,
-		I8Array = 34,
-		U8Array = 35,
-		I16Array = 36,
-		U16Array = 37,
-		I32Array = 38,
-		U32Array = 39,
-		I64Array = 40,
-		U64Array = 41,
-		F32Array = 44,
-		F64Array = 45,
-		Xml = 47,
-		StringArray = 48,
-		MsgArray = 49,
+		Array_I8 = 34,
+		Array_U8 = 35,
+		Array_I16 = 36,
+		Array_U16 = 37,
+		Array_I32 = 38,
+		Array_U32 = 39,
+		Array_I64 = 40,
+		Array_U64 = 41,
+		Array_F32 = 44,
+		Array_F64 = 45,
+		XMLDoc = 47,
+		Array_String = 48,
+		Array_Message = 49,
+	}
+
+	/// <summary>
+	/// Native type codes as the byte values that Message compares with a field's type.
+	/// </summary>
+	internal sealed class NativeValueType
+	{
+		public const byte message = (byte)NativeDataType.Message;
+		public const byte date = (byte)NativeDataType.DateTime;
+		public const byte opaque = (byte)NativeDataType.Opaque;
+		public const byte text = (byte)NativeDataType.String;
+		public const byte boolean = (byte)NativeDataType.Bool;
+		public const byte i8 = (byte)NativeDataType.I8;
+		public const byte u8 = (byte)NativeDataType.U8;
+		public const byte i16 = (byte)NativeDataType.I16;
+		public const byte u16 = (byte)NativeDataType.U16;
+		public const byte i32 = (byte)NativeDataType.I32;
+		public const byte u32 = (byte)NativeDataType.U32;
+		public const byte i64 = (byte)NativeDataType.I64;
+		public const byte u64 = (byte)NativeDataType.U64;
+		public const byte f32 = (byte)NativeDataType.F32;
+		public const byte f64 = (byte)NativeDataType.F64;
+		public const byte ipPort16 = (byte)NativeDataType.IPPort16;
+		public const byte ipAddress32 = (byte)NativeDataType.IPAddr32;
+		public const byte i8Array = (byte)NativeDataType.Array_I8;
+		public const byte u8Array = (byte)NativeDataType.Array_U8;
+		public const byte i16Array = (byte)NativeDataType.Array_I16;
+		public const byte u16Array = (byte)NativeDataType.Array_U16;
+		public const byte i32Array = (byte)NativeDataType.Array_I32;
+		public const byte u32Array = (byte)NativeDataType.Array_U32;
+		public const byte i64Array = (byte)NativeDataType.Array_I64;
+		public const byte u64Array = (byte)NativeDataType.Array_U64;
+		public const byte f32Array = (byte)NativeDataType.Array_F32;
+		public const byte f64Array = (byte)NativeDataType.Array_F64;
+		public const byte xmlDocument = (byte)NativeDataType.XMLDoc;
+		public const byte textArray = (byte)NativeDataType.Array_String;
+		public const byte messageArray = (byte)NativeDataType.Array_Message;
 	}
 
 	/// <summary>
