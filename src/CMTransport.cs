@@ -596,7 +596,7 @@ namespace TIBCO.Rendezvous
       {
         System.IntPtr result = System.IntPtr.Zero;
         funnelMessage.nativeMessage = messageReference;
-        if (reviewLedgerDelegate(cmTransport, subject, funnelMessage, this.closure))
+        if (reviewLedgerDelegate(cmTransport, Environment.DecodeString(subjectReference), funnelMessage, this.closure))
           result = messageReference;
         // The native entry pointer is cleared after the delegate returns so the shared wrapper
         // never refers to ledger memory that is no longer valid.

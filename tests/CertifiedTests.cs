@@ -7,14 +7,14 @@ namespace Messaging.Tests
 {
 	public class CertifiedTests : OpenEnvironment
 	{
-		/// <summary>Each reviewed subject with its last sequence, message count and first listener.</summary>
+		/// <summary>Each reviewed subject (as the delegate is given it) with its last sequence, message count and first listener.</summary>
 		static List<string> Review(CMTransport cm, bool stopAtFirst = false)
 		{
 			var seen = new List<string>();
 			cm.ReviewLedger((transport, subject, summary, closure) =>
 			{
 				MessageField listener = summary.GetField("listener");
-				seen.Add((string)summary.GetField("subject") + " " + (ulong)summary.GetField("seqno_last_sent")
+				seen.Add((subject == (string)summary.GetField("subject") ? subject : "?") + " " + (ulong)summary.GetField("seqno_last_sent")
 					+ " " + (uint)summary.GetField("total_msgs")
 					+ (listener == null ? "" : " " + (string)((Message)listener).GetField("name")));
 				return stopAtFirst;

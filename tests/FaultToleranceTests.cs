@@ -21,10 +21,8 @@ namespace Messaging.Tests
 		{
 			return members[name] = new FTGroupMember(queue, (sender, args) =>
 			{
-				Assert.Equal("svc", args.GroupName);
-				Assert.Equal(name, args.Closure);
-				Assert.Same(members[name], sender);
-				log.Add(name + " " + args.ActionToken);
+				bool given = args.GroupName == "svc" && name.Equals(args.Closure) && members[name] == sender;
+				log.Add((given ? name : "?") + " " + args.ActionToken);
 			}, net, "svc", weight, goal, 1, prep, 3, name);
 		}
 
@@ -87,11 +85,11 @@ namespace Messaging.Tests
 		public void MonitorCountsActiveMembers()
 		{
 			var counts = new List<uint>();
-			var monitor = new FTGroupMonitor(queue, (sender, args) =>
+			FTGroupMonitor monitor = null;
+			monitor = new FTGroupMonitor(queue, (sender, args) =>
 			{
-				Assert.Equal("svc", args.GroupName);
-				Assert.Equal("m", args.Closure);
-				counts.Add(args.NumberOfActiveMembers);
+				if (args.GroupName == "svc" && "m".Equals(args.Closure) && sender == monitor)
+					counts.Add(args.NumberOfActiveMembers);
 			}, net, "svc", 1, "m");
 			var member = Member("a", 10);
 			Drain(queue);
