@@ -184,8 +184,10 @@ public class MessageField {
             
             
                 byte[] bytesData = new byte[nativeField.size];
-                // All size bytes are copied. A size of 0 yields an empty array.
-                Marshal.Copy(nativeField.data.opaqueData, bytesData, 0, (int)nativeField.size);
+                // All size bytes are copied. A size of 0 yields an empty array without a copy,
+                // since Marshal.Copy refuses the zero pointer that an empty value comes with.
+                if (nativeField.size > 0)
+                    Marshal.Copy(nativeField.data.opaqueData, bytesData, 0, (int)nativeField.size);
                 // We do not subtract 1 from size here because Opaque field can exist with 0 bytes - passed in as IntPtr.Zero.
                 Opaque opaqueData = new Opaque();
                 opaqueData.Value = bytesData;

@@ -36,6 +36,7 @@ namespace Messaging.Tests
 			m.AddField("str", "hello");
 			m.AddField("date", date);
 			m.AddField("opaque", new Opaque { Value = new byte[] { 1, 2, 3 } });
+			m.AddField("empty", new Opaque { Value = new byte[0] });
 			m.AddField("port", new IPPort { Value = 7500 });
 			m.AddField("addr", IPAddress.Parse("10.1.2.3"));
 			m.AddField("ai8", new sbyte[] { -1, 2 });
@@ -67,6 +68,7 @@ namespace Messaging.Tests
 			Assert.Equal("hello", (string)m.GetField("str"));
 			Assert.Equal(date, (DateTime)m.GetField("date"));
 			Assert.Equal(new byte[] { 1, 2, 3 }, ((Opaque)m.GetField("opaque")).Value);
+			Assert.Empty(((Opaque)m.GetField("empty")).Value);
 			Assert.Equal((ushort)7500, ((IPPort)m.GetField("port")).Value);
 			Assert.Equal(IPAddress.Parse("10.1.2.3"), (IPAddress)m.GetField("addr"));
 			Assert.Equal(new sbyte[] { -1, 2 }, (sbyte[])m.GetField("ai8"));
@@ -86,7 +88,7 @@ namespace Messaging.Tests
 			Assert.Equal("x", (string)array[1].GetField("inner"));
 			Assert.Equal("<a b=\"1\">t</a>", ((XmlDocument)m.GetField("xml")).OuterXml);
 
-			Assert.Equal(30u, m.FieldCount);
+			Assert.Equal(31u, m.FieldCount);
 			Assert.Equal((uint)m.ToByteArray().Length, m.Size);
 			Assert.Null(m.GetField("missing"));
 		}
