@@ -1339,19 +1339,23 @@ void rv_drop_events(uint32_t owner)
 
 #define NEED_OPEN() do { if (!opens) { rv_unlock(); return TIBRV_NOT_INITIALIZED; } } while (0)
 
-static tibrv_status queue_call(uint32_t id, queue **q)
+/* Locks and finds handle id of a kind; on failure unlocks and says why. */
+static tibrv_status locked_get(uint32_t id, int kind, tibrv_status invalid, void **obj)
 {
 	rv_lock();
-	if (!opens) {
-		rv_unlock();
-		return TIBRV_NOT_INITIALIZED;
-	}
-	*q = rv_handle_get(id, RV_QUEUE);
-	if (!*q) {
-		rv_unlock();
-		return TIBRV_INVALID_QUEUE;
-	}
-	return TIBRV_OK;
+	*obj = opens ? rv_handle_get(id, kind) : NULL;
+	if (*obj)
+		return TIBRV_OK;
+	rv_unlock();
+	return opens ? invalid : TIBRV_NOT_INITIALIZED;
+}
+
+static tibrv_status queue_call(uint32_t id, queue **q)
+{
+	void *obj;
+	tibrv_status s = locked_get(id, RV_QUEUE, TIBRV_INVALID_QUEUE, &obj);
+	*q = obj;
+	return s;
 }
 
 tibrv_status tibrvQueue_Create(uint32_t *id)
@@ -1549,31 +1553,6 @@ static tibrv_status take_and_run(queue *q)
 	return TIBRV_OK;
 }
 
-tibrv_status tibrvQueue_TimedDispatch(uint32_t id, double timeout)
-{
-	rv_lock();
-	NEED_OPEN();
-	double deadline = deadline_of(timeout);
-	for (;;) {
-		queue *q = rv_handle_get(id, RV_QUEUE);
-		if (!q) {
-			rv_unlock();
-			return opens ? TIBRV_INVALID_QUEUE : TIBRV_NOT_INITIALIZED;
-		}
-		if (q->signals) {
-			q->signals--;
-			rv_unlock();
-			return TIBRV_OK;
-		}
-		if (q->head)
-			return take_and_run(q);
-		if (timeout == 0 || !wait_until(deadline)) {
-			rv_unlock();
-			return TIBRV_TIMEOUT;
-		}
-	}
-}
-
 tibrv_status tibrvQueueGroup_Create(uint32_t *id)
 {
 	rv_lock();
@@ -1650,41 +1629,63 @@ tibrv_status tibrvQueueGroup_Remove(uint32_t gid, uint32_t qid)
 	return s;
 }
 
-tibrv_status tibrvQueueGroup_TimedDispatch(uint32_t id, double timeout)
+/* The member queue a group dispatches next: the highest priority non-empty one, equal
+ * priorities taken in turn; NULL when all are empty. */
+static queue *group_pick(group *g)
+{
+	queue *best = NULL;
+	uint32_t best_at = 0;
+	for (uint32_t k = 0; k < g->n; k++) {
+		uint32_t i = (g->turn + k) % g->n;
+		queue *q = rv_handle_get(g->queues[i], RV_QUEUE);
+		if (q && q->head && (!best || q->priority > best->priority)) {
+			best = q;
+			best_at = i;
+		}
+	}
+	if (best)
+		g->turn = best_at + 1;
+	return best;
+}
+
+/* Dispatches one event (or consumes one signal) of a queue or a group. */
+static tibrv_status timed_dispatch(uint32_t id, int kind, double timeout)
 {
 	rv_lock();
 	NEED_OPEN();
 	double deadline = deadline_of(timeout);
 	for (;;) {
-		group *g = rv_handle_get(id, RV_GROUP);
-		if (!g) {
+		void *obj = rv_handle_get(id, kind);
+		if (!obj) {
 			rv_unlock();
-			return opens ? TIBRV_INVALID_QUEUE_GROUP : TIBRV_NOT_INITIALIZED;
+			if (!opens)
+				return TIBRV_NOT_INITIALIZED;
+			return kind == RV_QUEUE ? TIBRV_INVALID_QUEUE : TIBRV_INVALID_QUEUE_GROUP;
 		}
-		if (g->signals) {
-			g->signals--;
+		uint32_t *signals = kind == RV_QUEUE ? &((queue *)obj)->signals : &((group *)obj)->signals;
+		if (*signals) {
+			(*signals)--;
 			rv_unlock();
 			return TIBRV_OK;
 		}
-		queue *best = NULL;
-		uint32_t best_at = 0;
-		for (uint32_t k = 0; k < g->n; k++) {
-			uint32_t i = (g->turn + k) % g->n;
-			queue *q = rv_handle_get(g->queues[i], RV_QUEUE);
-			if (q && q->head && (!best || q->priority > best->priority)) {
-				best = q;
-				best_at = i;
-			}
-		}
-		if (best) {
-			g->turn = best_at + 1;
-			return take_and_run(best);
-		}
+		queue *q = kind == RV_QUEUE ? obj : group_pick(obj);
+		if (q && q->head)
+			return take_and_run(q);
 		if (timeout == 0 || !wait_until(deadline)) {
 			rv_unlock();
 			return TIBRV_TIMEOUT;
 		}
 	}
+}
+
+tibrv_status tibrvQueue_TimedDispatch(uint32_t id, double timeout)
+{
+	return timed_dispatch(id, RV_QUEUE, timeout);
+}
+
+tibrv_status tibrvQueueGroup_TimedDispatch(uint32_t id, double timeout)
+{
+	return timed_dispatch(id, RV_GROUP, timeout);
 }
 
 tibrv_status _tibrvDispatchable_SetThreadKey(void *key)
@@ -1815,17 +1816,10 @@ static int reaches(uint32_t from, uint32_t to)
 
 static tibrv_status transport_call(uint32_t id, transport **t)
 {
-	rv_lock();
-	if (!opens) {
-		rv_unlock();
-		return TIBRV_NOT_INITIALIZED;
-	}
-	*t = rv_handle_get(id, RV_TRANSPORT);
-	if (!*t) {
-		rv_unlock();
-		return TIBRV_INVALID_TRANSPORT;
-	}
-	return TIBRV_OK;
+	void *obj;
+	tibrv_status s = locked_get(id, RV_TRANSPORT, TIBRV_INVALID_TRANSPORT, &obj);
+	*t = obj;
+	return s;
 }
 
 static int all_digits(const char *s)

@@ -275,71 +275,24 @@ tibrv_status tibrvcmTransport_Create(uint32_t *id, uint32_t t, const char *cmNam
 	return s;
 }
 
-tibrv_status tibrvcmTransport_GetName(uint32_t id, const char **out)
-{
-	tibrv_status s;
-	cm *c = cm_locked(id, &s);
-	if (c) {
-		*out = c->name;
-		rv_unlock();
+#define CM_GET(Name, ctype, value) \
+	tibrv_status tibrvcmTransport_Get##Name(uint32_t id, ctype *out) \
+	{ \
+		tibrv_status s; \
+		cm *c = cm_locked(id, &s); \
+		if (c) { \
+			*out = value; \
+			rv_unlock(); \
+		} \
+		return s; \
 	}
-	return s;
-}
 
-tibrv_status tibrvcmTransport_GetLedgerName(uint32_t id, const char **out)
-{
-	tibrv_status s;
-	cm *c = cm_locked(id, &s);
-	if (c) {
-		*out = c->ledger;
-		rv_unlock();
-	}
-	return s;
-}
-
-tibrv_status tibrvcmTransport_GetRelayAgent(uint32_t id, const char **out)
-{
-	tibrv_status s;
-	cm *c = cm_locked(id, &s);
-	if (c) {
-		*out = c->relay;
-		rv_unlock();
-	}
-	return s;
-}
-
-tibrv_status tibrvcmTransport_GetRequestOld(uint32_t id, int *out)
-{
-	tibrv_status s;
-	cm *c = cm_locked(id, &s);
-	if (c) {
-		*out = c->request_old;
-		rv_unlock();
-	}
-	return s;
-}
-
-tibrv_status tibrvcmTransport_GetSyncLedger(uint32_t id, int *out)
-{
-	tibrv_status s;
-	cm *c = cm_locked(id, &s);
-	if (c) {
-		*out = c->sync;
-		rv_unlock();
-	}
-	return s;
-}
-
-tibrv_status tibrvcmTransport_GetDefaultCMTimeLimit(uint32_t id, double *out)
-{
-	tibrv_status s;
-	cm *c = cm_locked(id, &s);
-	if (c) {
-		*out = c->time_limit;
-		rv_unlock();
-	}
-	return s;
-}
+CM_GET(Name, const char *, c->name)
+CM_GET(LedgerName, const char *, c->ledger)
+CM_GET(RelayAgent, const char *, c->relay)
+CM_GET(RequestOld, int, c->request_old)
+CM_GET(SyncLedger, int, c->sync)
+CM_GET(DefaultCMTimeLimit, double, c->time_limit)
 
 tibrv_status tibrvcmTransport_SetDefaultCMTimeLimit(uint32_t id, double limit)
 {
