@@ -396,7 +396,7 @@ static void value_copy(rv_field *f, const rv_field *src)
 			f->count = src->count;
 			f->size = src->count * (uint32_t)array_width(src->type);
 			f->data.array = dup_bytes(src->data.array, f->size);
-		} else if (!scalar_width(src->type) && src->type != T_IPPORT16) {
+		} else if (!scalar_width(src->type)) {
 			f->data.buf = src->size ? dup_bytes(src->data.buf, src->size) : NULL;
 		}
 		break;
@@ -1495,7 +1495,6 @@ typedef struct {
 	rv_event base;
 	tibrvMsg msg;
 	void *cb;
-	void *closure;
 	int vector;
 } msg_event;
 
@@ -1510,7 +1509,7 @@ static void msg_event_fire(rv_event *ev)
 	msg_event *me = (msg_event *)ev;
 	tibrvMsg m = me->msg;
 	m->in_dispatch = 1;
-	((void (*)(uint32_t, tibrvMsg, void *))me->cb)(ev->owner, m, me->closure);
+	((void (*)(uint32_t, tibrvMsg, void *))me->cb)(ev->owner, m, m->closure);
 	if (m->in_dispatch)
 		msg_free(m);
 	free(me);
@@ -2057,7 +2056,6 @@ static tibrv_status deliver(uint32_t from, tibrvMsg msg)
 		ev->msg->delivered = 1;
 		ev->msg->closure = l->closure;
 		ev->cb = l->cb;
-		ev->closure = l->closure;
 		ev->vector = l->vector;
 		rv_enqueue(l->queue, &ev->base);
 	}
