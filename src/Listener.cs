@@ -52,7 +52,9 @@ namespace TIBCO.Rendezvous
 
 		void TibrvEventCallback(uint eventp, IntPtr msgHandle, IntPtr closure)
 		{
-			Message message = new Message(msgHandle);
+			// On a certified transport a labeled message is wrapped as CMMessage, as CMTransport.SendRequest does.
+			Message message = transport is CMTransport && CMMessage.isMessageLabeled(msgHandle)
+				? new CMMessage(msgHandle) : new Message(msgHandle);
 			message.setSource(this);
 			// The message belongs to the dispatch until it is detached.
 			message.Detach();

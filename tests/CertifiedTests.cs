@@ -62,10 +62,15 @@ namespace Messaging.Tests
 			var server = new CMTransport(net, "server", false);
 			var queue = new Queue();
 			var plain = new List<Message>();
+			var labeled = new List<Message>();
 			Listen(queue, net, "orders.new", plain);
+			Listen(queue, server, "orders.new", labeled);
 			client.Send(Msg("orders.new", 1));
+			client.Send(Msg("orders.new", 2));
 			Drain(queue);
-			Assert.Single(plain);
+			Assert.Equal(2, plain.Count);
+			Assert.All(plain, m => Assert.IsType<Message>(m));
+			Assert.Equal(new[] { "client 1", "client 2" }, labeled.ConvertAll(m => ((CMMessage)m).Sender + " " + ((CMMessage)m).SequenceNumber));
 
 			var serverQueue = new Queue();
 			new Listener(serverQueue, (s, a) => server.SendReply(Msg("ignored", 9), a.Message), server, "orders.ask", null);
