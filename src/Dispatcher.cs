@@ -99,6 +99,9 @@ namespace TIBCO.Rendezvous
           pauseEvent = new ManualResetEvent(true);
           shutdownEvent = new ManualResetEvent(false);
 
+          // Four bytes hold a native uint queue id; made here so Pause and Destroy find it before
+          // the thread starts, and freed by the thread in the finally of run().
+          threadKey = Marshal.AllocHGlobal(4);
           dispatcherThread.Start();
         }
 
@@ -265,9 +268,6 @@ namespace TIBCO.Rendezvous
         {
           try
           {
-            // Four bytes hold a native uint queue id; the block is owned by this thread and freed
-            // in the finally below.
-            threadKey = Marshal.AllocHGlobal(4);
             unsafe
             {
                 uint* threadKeyValue = (uint*)threadKey;

@@ -18,16 +18,12 @@ namespace Messaging.Tests
 			var dispatcher = new Dispatcher(queue, "worker");
 			try
 			{
-				net.Send(Msg("d.x", 1));
-				Assert.True(arrived.WaitOne(5000));
-				Assert.Equal("worker", thread);
-
 				dispatcher.Pause();
-				Thread.Sleep(100);
-				net.Send(Msg("d.x", 2));
+				net.Send(Msg("d.x", 1));
 				Assert.False(arrived.WaitOne(300));
 				dispatcher.Resume();
 				Assert.True(arrived.WaitOne(5000));
+				Assert.Equal("worker", thread);
 			}
 			finally
 			{
