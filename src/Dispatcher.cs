@@ -100,7 +100,7 @@ namespace TIBCO.Rendezvous
           shutdownEvent = new ManualResetEvent(false);
 
           // Four bytes hold a native uint queue id; made here so Pause and Destroy find it before
-          // the thread starts, and freed by the thread in the finally of run().
+          // the thread starts, and freed by the finalizer, so it outlives the thread.
           threadKey = Marshal.AllocHGlobal(4);
           dispatcherThread.Start();
         }
@@ -113,6 +113,7 @@ namespace TIBCO.Rendezvous
         }
         catch
         { }
+        Marshal.FreeHGlobal(threadKey);
     }
 
         #endregion
@@ -317,10 +318,9 @@ namespace TIBCO.Rendezvous
             lock (this)
             {
               // Marks the dispatcher destroyed when the thread exits on its own, so a later
-              // Destroy does not signal or free again.
+              // Destroy does not signal again.
               destroyed = true;
             }
-            Marshal.FreeHGlobal(threadKey);
           }
         }
         #endregion

@@ -105,7 +105,7 @@ namespace TIBCO.Rendezvous
 		/// This static property is for global configuration reasons.  This means that all Strings into
 		/// and out of TIBCO.Rendezvous will be translated using this encoding. 
 		/// <para></para>
-		/// To avoid encoding translation, Byte array can be used, or you can set the <c>Encoding</c> to <c>Null</c>.
+		/// To avoid encoding translation, Byte array can be used; setting the <c>Encoding</c> to <c>Null</c> restores the default <c>Encoding</c>.
 		/// </summary>		
 		/// <exception cref="TIBCO.Rendezvous.RendezvousException">Invalid Encoding passed in - resets to Default Encoding</exception>
 		public static Encoding StringEncoding 
@@ -117,11 +117,10 @@ namespace TIBCO.Rendezvous
 			set
 			{
 				// A plain assignment of an Encoding never throws NotSupportedException, so this
-				// catch does not run; a null value is stored and later encoding calls will fail on
-				// it.
+				// catch does not run; a null value selects the default encoding.
 				try
 				{
-					stringEncoding = value;
+					stringEncoding = value ?? Encoding.Default;
 				}
 				catch(NotSupportedException)
 				{

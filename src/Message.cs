@@ -2013,8 +2013,8 @@ namespace TIBCO.Rendezvous
             for (int index = 0; index < encodedFieldValues.Length; ++index)
             {
                 // Only the raw handles are collected here. Unlike the single-message overload, a
-                // zero handle in an element is not created first, and the element objects are not
-                // kept alive explicitly.
+                // zero handle in an element is not created first; the elements are kept alive
+                // through the array after the native call.
                 encodedFieldValues[index] = fieldValue[index].nativeMessage;
             }
 
@@ -2025,6 +2025,7 @@ namespace TIBCO.Rendezvous
                     this.nativeMessage, fieldNamePointer, 
                     encodedFieldValues, (uint)encodedFieldValues.Length, fieldId);
                 GC.KeepAlive(this);
+                GC.KeepAlive(fieldValue);
                 if (returnStatus != Status.OK)
                 {
                     throw new RendezvousException(returnStatus);
@@ -4190,6 +4191,7 @@ namespace TIBCO.Rendezvous
                     this.nativeMessage, fieldNamePointer, 
                     encodedFieldValues, (uint)encodedFieldValues.Length, fieldId);
                 GC.KeepAlive(this);
+                GC.KeepAlive(fieldValue);
                 if (returnStatus != Status.OK)
                 {
                     throw new RendezvousException(returnStatus);

@@ -88,6 +88,7 @@ namespace TIBCO.Rendezvous
     internal System.Runtime.InteropServices.GCHandle autoReference;//to protect from garbage collection
 
     internal TibrvftMemberCallbackDelegate tibrvftMemberCallbackDelegate;
+    internal TibrvftMemberOnCompleteDelegate tibrvftMemberOnCompleteDelegate;
     #endregion // member fields
 
     #region member properties
@@ -169,8 +170,7 @@ namespace TIBCO.Rendezvous
       object closure)
     {
       this.queue               = queue;
-      // A null handler leaves the event empty, and TibrvftMemberCallback invokes it without a null
-      // check.
+      // A null handler leaves the event empty, and TibrvftMemberCallback then skips it.
       if (actionTokenReceivedEventHandler != null)
         ActionTokenReceived      += actionTokenReceivedEventHandler;
       this.transport           = transport;
@@ -188,11 +188,11 @@ namespace TIBCO.Rendezvous
       try
       {
         // The callback delegate is stored in a field so it outlives this call while the native
-        // member can still invoke it; queue and transport must be non-null since their ids are
-        // read here.
+        // member can still invoke it; a null queue stands for the default queue, and transport
+        // must be non-null since its id is read here.
         rc = FTGroupMemberToolbox.tibrvftMember_Create(
           out nativeID,
-          this.queue.id,
+          (this.queue ?? Queue.Default).id,
           tibrvftMemberCallbackDelegate = new TibrvftMemberCallbackDelegate(this.TibrvftMemberCallback),
           this.transport.id,
           pGroupName,
@@ -254,9 +254,9 @@ namespace TIBCO.Rendezvous
                 autoReference = System.Runtime.InteropServices.GCHandle.Alloc(this, System.Runtime.InteropServices.GCHandleType.Normal);
                 Status rc = Status.OK;
 
-                // The completion delegate is not stored in a field, so only this object's
-                // reachability through autoReference holds its target.
-                if ((rc = FTGroupMemberToolbox.tibrvftMember_DestroyEx(nativeID, new TibrvftMemberOnCompleteDelegate(this.TibrvftMemberOnComplete))) != Status.OK)
+                // The completion delegate is stored in a field, so autoReference keeps it alive
+                // until the native side calls it.
+                if ((rc = FTGroupMemberToolbox.tibrvftMember_DestroyEx(nativeID, tibrvftMemberOnCompleteDelegate = new TibrvftMemberOnCompleteDelegate(this.TibrvftMemberOnComplete))) != Status.OK)
                 {
                     // On failure no completion callback will come, so the handle is freed here;
                     // InvalidArgument means the member was already gone and is not reported.
@@ -275,7 +275,8 @@ namespace TIBCO.Rendezvous
     private void TibrvftMemberCallback(uint nativeFTGroupMemberID, System.IntPtr groupName, byte actionToken, System.IntPtr closure)
     {
       // read the action token and call user-supplied delegate
-      ActionTokenReceived(this, new ActionTokenReceivedEventArgs(Environment.DecodeString(groupName, OsHelper.StringLen(groupName)), (ActionToken)actionToken, this.closure));
+      if (ActionTokenReceived != null)
+        ActionTokenReceived(this, new ActionTokenReceivedEventArgs(Environment.DecodeString(groupName, OsHelper.StringLen(groupName)), (ActionToken)actionToken, this.closure));
     }
 
     private void TibrvftMemberOnComplete(uint nativeFTGroupMemberID, System.IntPtr closure)

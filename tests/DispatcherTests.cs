@@ -42,6 +42,7 @@ namespace Messaging.Tests
 			Listen(advisories, Environment.IntraProcessTransport, "_RV.INFO.SYSTEM.>", got);
 			var dispatcher = new Dispatcher(new Queue(), 0.1);
 			dispatcher.Join();
+			dispatcher.Pause();
 			Assert.True(advisories.TimedDispatch(5));
 			Assert.StartsWith("_RV.INFO.SYSTEM.DISPATCHER.THREAD_EXITED", got[0].SendSubject);
 			Assert.Equal("Timeout", (string)got[0].GetField("description"));

@@ -54,6 +54,7 @@ namespace Messaging.Tests
 		{
 			string path = Path.GetTempFileName();
 			File.WriteAllText(path, "-reliability 5\n-logfile x.log\n");
+			Environment.StringEncoding = null;
 			Environment.Open(path);
 			Environment.Close();
 			File.WriteAllText(path, "stray -reliability 5");

@@ -42,6 +42,8 @@ namespace Messaging.Tests
 			first.Destroy();
 			Member("b", 10, 1, 2);
 			Assert.Equal(new[] { "b PrepareToActivate", "b Activate" }, Events());
+			new FTGroupMember(queue, null, net, "quiet", 10, 1, 1, 0, 3, null);
+			Assert.Empty(Events());
 		}
 
 		[Fact]
