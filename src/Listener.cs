@@ -46,7 +46,13 @@ namespace TIBCO.Rendezvous
 			GC.KeepAlive(transport);	
 			Marshal.FreeCoTaskMem(nativeSubject);
 			if(lastStatus != Status.OK)
+			{
+				// No destroy will come for a listener that failed to build, so its handle and
+				// registration are released here.
+				listenerHandle.Free();
+				transport.RemoveListener(this);
 				throw new RendezvousException(lastStatus);
+			}
 			id = eventp;
 		}
 

@@ -129,7 +129,7 @@ public class MessageField {
             MessageToolbox.tibrvMsg_ClearReferences(parent.nativeMessage);
             // Any other mix of id, index and instance is rejected after the parent's references
             // are cleared.
-            throw new RendezvousException(Status.VersionMismatch);
+            throw new RendezvousException(Status.InvalidArgument);
         }
         
         // The name comes from the native NUL-terminated string, measured with StringLen.
@@ -497,8 +497,14 @@ public class MessageField {
                 // it parses field content.
                 xmlDoc.XmlResolver = null;
                 // The document text is decoded from size bytes, and a parse failure surfaces as an
-                // XmlException.
-                xmlDoc.LoadXml(Environment.DecodeString(nativeField.data.arrayData, nativeField.size));
+                // XmlException once the parent's references are cleared.
+                try {
+                    xmlDoc.LoadXml(Environment.DecodeString(nativeField.data.arrayData, nativeField.size));
+                }
+                catch(XmlException) {
+                    MessageToolbox.tibrvMsg_ClearReferences(parent.nativeMessage);
+                    throw;
+                }
                 data = xmlDoc;
                 break;
             }

@@ -164,14 +164,17 @@ namespace TIBCO.Rendezvous
                     rc = tibrvQueue_DestroyEx(this.id, this.tibrvQueueOnCompleteDelegate);
                     if(rc!=Status.OK)
                     {
-                        // InvalidQueue means the handle is already gone and no completion will
-                        // arrive, so the pin is released here instead of in OnComplete.
+                        // On failure no completion will arrive, so the pin is released here
+                        // instead of in OnComplete; InvalidQueue means the handle is already gone.
                         if (rc == Status.InvalidQueue)
                         {
                             this.autoReference.Free();
                         }
                         else
                         {
+                            // The queue still exists, so a later Destroy may try again.
+                            this.autoReference.Free();
+                            this.destroyed = false;
                             throw new RendezvousException(rc);
                         }
                     }

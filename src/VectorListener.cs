@@ -41,7 +41,8 @@ namespace TIBCO.Rendezvous
 			uint eventp;
 			IntPtr nativeSubject = Environment.EncodeString(subject);
 			// The GCHandle is the closure the native side returns with each message; it stays
-			// allocated until destroy completes, which pins this listener as reachable.
+			// allocated until destroy completes or creation fails, which pins this listener as
+			// reachable.
 			listenerHandle = GCHandle.Alloc(this);
 			listenerHandle.Target = this;
 			Status lastStatus = tibrvEvent_CreateVectorListener( out eventp,
@@ -56,7 +57,14 @@ namespace TIBCO.Rendezvous
 			// have copied it by then.
 			Marshal.FreeCoTaskMem(nativeSubject);
 			if(lastStatus != Status.OK)
+			{
+				// A listener that failed to build releases its handle, its registration and its
+				// share of the callback, since no destroy will come for it.
+				listenerHandle.Free();
+				transport.RemoveVectorListener(this);
+				EventCallbackObjectsManager.removeRecord( MessagesReceived );
 				throw new RendezvousException(lastStatus);
+			}
 			// The id is stored only on success, so a listener that failed to build keeps
 			// INVALID_LISTENER and its finalizer does nothing.
 			id = eventp;
@@ -156,6 +164,10 @@ namespace TIBCO.Rendezvous
 							listenerHandle.Free();
 							break;
 						default:
+							// No completion callback will come, so the pin is released and a later
+							// Destroy may try again.
+							autoReference.Free();
+							destroyed = false;
 							// TIBCO.RendezvousExceptions contain sufficient information
 							// to use its constructor						 
 							throw new RendezvousException(lastStatus);
