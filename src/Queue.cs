@@ -166,14 +166,10 @@ namespace TIBCO.Rendezvous
                     {
                         // On failure no completion will arrive, so the pin is released here
                         // instead of in OnComplete; InvalidQueue means the handle is already gone.
-                        if (rc == Status.InvalidQueue)
-                        {
-                            this.autoReference.Free();
-                        }
-                        else
+                        this.autoReference.Free();
+                        if (rc != Status.InvalidQueue)
                         {
                             // The queue still exists, so a later Destroy may try again.
-                            this.autoReference.Free();
                             this.destroyed = false;
                             throw new RendezvousException(rc);
                         }
