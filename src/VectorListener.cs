@@ -178,7 +178,7 @@ namespace TIBCO.Rendezvous
 		/// <summary>
 		/// This class is added in order to handle a messages received event.
 		/// </summary>
-		internal class HashMaspEntry
+		internal class HashMapEntry
 		{
 			public TibrvVectorEventCallbackDelegate tibrvEventsCallbackDelegate;
 			public MessagesReceivedEventHandler messagesReceived;
@@ -205,11 +205,11 @@ namespace TIBCO.Rendezvous
 					// for example a second listener takes it from 1 to 2.
 					if(hashTable.ContainsKey(key))
 					{
-						HashMaspEntry hashMaspEntry = (HashMaspEntry)hashTable[key];
-						hashMaspEntry.counter ++;
-						return hashMaspEntry.tibrvEventsCallbackDelegate;
+						HashMapEntry hashMapEntry = (HashMapEntry)hashTable[key];
+						hashMapEntry.counter ++;
+						return hashMapEntry.tibrvEventsCallbackDelegate;
 					}
-					HashMaspEntry newObj = new HashMaspEntry();
+					HashMapEntry newObj = new HashMapEntry();
 					newObj.messagesReceived = key;
 					newObj.tibrvEventsCallbackDelegate = new TibrvVectorEventCallbackDelegate( listener.TibrvEventsCallback );
 					newObj.counter = 1;
@@ -223,9 +223,9 @@ namespace TIBCO.Rendezvous
 				{
 					if(hashTable.ContainsKey(key))
 					{
-						HashMaspEntry hasMaspEntry = (HashMaspEntry)hashTable[key];
-						hasMaspEntry.counter --;
-						if(hasMaspEntry.counter == 0)
+						HashMapEntry hashMapEntry = (HashMapEntry)hashTable[key];
+						hashMapEntry.counter --;
+						if(hashMapEntry.counter == 0)
 							hashTable.Remove(key);
 					}
 				}
