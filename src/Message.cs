@@ -418,10 +418,10 @@ namespace TIBCO.Rendezvous
             }
             // The text is decoded as ANSI here, whereas the other readers in this class use
             // Environment.DecodeString.
-            String returnMe = Marshal.PtrToStringAnsi(stringPointer);
+            String text = Marshal.PtrToStringAnsi(stringPointer);
             MessageToolbox.tibrvMsg_ClearReferences(this.nativeMessage);
             GC.KeepAlive(this);
-            return returnMe;
+            return text;
         }
 
         /// <summary>
@@ -4484,10 +4484,10 @@ namespace TIBCO.Rendezvous
         private uint GetFieldCount()
         {
             CreateNativeMessage();
-            uint returnMe;
+            uint fieldCount;
             Status returnStatus = Status.OK;
 
-            returnStatus = MessageToolbox.tibrvMsg_GetNumFields(nativeMessage, out returnMe);
+            returnStatus = MessageToolbox.tibrvMsg_GetNumFields(nativeMessage, out fieldCount);
             GC.KeepAlive(this);
 
             if (returnStatus != Status.OK)
@@ -4495,7 +4495,7 @@ namespace TIBCO.Rendezvous
                 throw new RendezvousException(returnStatus);
             }
 
-            return returnMe;
+            return fieldCount;
         }
 
         /// <summary>
@@ -4504,10 +4504,10 @@ namespace TIBCO.Rendezvous
         private uint GetSize()
         {
             CreateNativeMessage();
-            uint returnMe;
+            uint size;
             Status returnStatus = Status.OK;
 
-            returnStatus = MessageToolbox.tibrvMsg_GetByteSize(nativeMessage, out returnMe);
+            returnStatus = MessageToolbox.tibrvMsg_GetByteSize(nativeMessage, out size);
             GC.KeepAlive(this);
 
             if (returnStatus != Status.OK)
@@ -4515,7 +4515,7 @@ namespace TIBCO.Rendezvous
                 throw new RendezvousException(returnStatus);
             }
 
-            return returnMe;
+            return size;
         }
 
         private void SetSendSubject(string subject)
@@ -4568,11 +4568,11 @@ namespace TIBCO.Rendezvous
                 // into a managed string here, after MarkReferences and before ClearReferences.
                 // Every exit path, including the NotFound return, calls ClearReferences, so the
                 // mark/clear pair stays balanced.
-                String returnMe = Environment.DecodeString(subjectPointer,
+                String sendSubject = Environment.DecodeString(subjectPointer,
                 OsHelper.StringLen(subjectPointer));
             MessageToolbox.tibrvMsg_ClearReferences(this.nativeMessage);
             GC.KeepAlive(this);
-            return returnMe;
+            return sendSubject;
         }
 
         private void SetReplySubject(string subject)
@@ -4622,11 +4622,11 @@ namespace TIBCO.Rendezvous
             // The subject text is copied into a managed string before ClearReferences runs,
             // because the pointer refers to memory held by the native message. Every path out of
             // the method clears the references once.
-            String returnMe = Environment.DecodeString(subjectPointer,
+            String replySubject = Environment.DecodeString(subjectPointer,
                 OsHelper.StringLen(subjectPointer));
             MessageToolbox.tibrvMsg_ClearReferences(this.nativeMessage);
             GC.KeepAlive(this);
-            return returnMe;
+            return replySubject;
         }
 
         /// <summary>

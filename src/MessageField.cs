@@ -145,18 +145,18 @@ public class MessageField {
 
                 
                 Status status = Status.OK;
-                IntPtr nativeFieldMessage;
+                IntPtr fieldMessageBytes;
                 // A nested message is turned into its byte form and a new native message is built
                 // from those bytes. The resulting Message wraps that new handle, not the parent's
                 // field data.
-                if((status = MessageToolbox.tibrvMsg_GetAsBytes(nativeField.data.messageData, out nativeFieldMessage)) != Status.OK) {
+                if((status = MessageToolbox.tibrvMsg_GetAsBytes(nativeField.data.messageData, out fieldMessageBytes)) != Status.OK) {
                     MessageToolbox.tibrvMsg_ClearReferences(parent.nativeMessage);
                     throw new RendezvousException(status);
                 }
             
 
                 IntPtr fieldNativeMessage;
-                if((status = MessageToolbox.tibrvMsg_CreateFromBytes(out fieldNativeMessage, nativeFieldMessage)) != Status.OK) {
+                if((status = MessageToolbox.tibrvMsg_CreateFromBytes(out fieldNativeMessage, fieldMessageBytes)) != Status.OK) {
                     MessageToolbox.tibrvMsg_ClearReferences(parent.nativeMessage);
                     throw new RendezvousException(status);
                 }
@@ -466,7 +466,7 @@ public class MessageField {
                     
                     Status status = Status.OK;
                     
-                    IntPtr nativeFieldMessage = IntPtr.Zero;
+                    IntPtr fieldMessageBytes = IntPtr.Zero;
                     
                     IntPtr fieldNativeMessage = IntPtr.Zero;
                     
@@ -474,11 +474,11 @@ public class MessageField {
                     for(int i = 0; i < nativeField.count; ++i) {
                         // References on the parent are cleared before throwing, matching every
                         // other exit path.
-                        if((status = MessageToolbox.tibrvMsg_GetAsBytes(nativeFieldData[i], out nativeFieldMessage)) != Status.OK) {
+                        if((status = MessageToolbox.tibrvMsg_GetAsBytes(nativeFieldData[i], out fieldMessageBytes)) != Status.OK) {
                             MessageToolbox.tibrvMsg_ClearReferences(parent.nativeMessage);
                             throw new RendezvousException(status);
                         }
-                        if((status = MessageToolbox.tibrvMsg_CreateFromBytes(out fieldNativeMessage, nativeFieldMessage)) != Status.OK) {
+                        if((status = MessageToolbox.tibrvMsg_CreateFromBytes(out fieldNativeMessage, fieldMessageBytes)) != Status.OK) {
                             MessageToolbox.tibrvMsg_ClearReferences(parent.nativeMessage);
                             throw new RendezvousException(status);
                         }

@@ -712,12 +712,9 @@ namespace TIBCO.Rendezvous
 		[DllImport("tibrv", CallingConvention = CallingConvention.Cdecl)]
 		public static extern Status tibrvMsg_ClearReferences(IntPtr nativeMessage);
 
-		/// <summary>
-		/// The out parameter keeps the name size but receives the value this entry point returns.
-		/// </summary>
 		[SuppressUnmanagedCodeSecurity]
 		[DllImport("tibrv", CallingConvention = CallingConvention.Cdecl)]
-		public static extern Status tibrvMsg_GetEventId(IntPtr nativeMessage, out uint size);
+		public static extern Status tibrvMsg_GetEventId(IntPtr nativeMessage, out uint eventId);
 
 		[SuppressUnmanagedCodeSecurity]
 		[DllImport("tibrv", CallingConvention = CallingConvention.Cdecl)]

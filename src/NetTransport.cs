@@ -68,22 +68,22 @@ namespace TIBCO.Rendezvous
         {
             uint transportId;
             Status rc = Status.OK;
-            System.IntPtr Service;
-            System.IntPtr Network;
-            System.IntPtr Daemon;
+            System.IntPtr nativeService;
+            System.IntPtr nativeNetwork;
+            System.IntPtr nativeDaemon;
 
             // Each string is encoded into unmanaged memory that this constructor owns until the
             // native call returns.
-            Service = Environment.EncodeString(service);
-            Network = Environment.EncodeString(network);
-            Daemon = Environment.EncodeString(daemon);
+            nativeService = Environment.EncodeString(service);
+            nativeNetwork = Environment.EncodeString(network);
+            nativeDaemon = Environment.EncodeString(daemon);
 
-            rc = tibrvTransport_Create(out transportId, Service, Network, Daemon);
+            rc = tibrvTransport_Create(out transportId, nativeService, nativeNetwork, nativeDaemon);
             // The buffers are freed before the status is checked, so a failed create still
             // releases them.
-            System.Runtime.InteropServices.Marshal.FreeCoTaskMem(Service);
-            System.Runtime.InteropServices.Marshal.FreeCoTaskMem(Network);
-            System.Runtime.InteropServices.Marshal.FreeCoTaskMem(Daemon);
+            System.Runtime.InteropServices.Marshal.FreeCoTaskMem(nativeService);
+            System.Runtime.InteropServices.Marshal.FreeCoTaskMem(nativeNetwork);
+            System.Runtime.InteropServices.Marshal.FreeCoTaskMem(nativeDaemon);
 
             if (rc != Status.OK)
             {

@@ -54,17 +54,17 @@ namespace TIBCO.Rendezvous
         /// <param name="daemonCert">Specifies the daemon's certificate.</param>
         public static void SetDaemonCertificate(string daemonName, string daemonCert)
         {
-            System.IntPtr Daemonname;
-            System.IntPtr DaemonCert;
+            System.IntPtr nativeDaemonName;
+            System.IntPtr nativeDaemonCert;
 
             // Both strings are encoded into unmanaged buffers that are freed after the call,
             // before the status is checked.
-            Daemonname = Environment.EncodeString(daemonName);
-            DaemonCert = Environment.EncodeString(daemonCert);
-            Status rc = tibrvSecureDaemon_SetDaemonCert(Daemonname, DaemonCert);
+            nativeDaemonName = Environment.EncodeString(daemonName);
+            nativeDaemonCert = Environment.EncodeString(daemonCert);
+            Status rc = tibrvSecureDaemon_SetDaemonCert(nativeDaemonName, nativeDaemonCert);
 
-            System.Runtime.InteropServices.Marshal.FreeCoTaskMem(Daemonname);
-            System.Runtime.InteropServices.Marshal.FreeCoTaskMem(DaemonCert);
+            System.Runtime.InteropServices.Marshal.FreeCoTaskMem(nativeDaemonName);
+            System.Runtime.InteropServices.Marshal.FreeCoTaskMem(nativeDaemonCert);
 
             if (rc != Status.OK)
             {
@@ -78,16 +78,16 @@ namespace TIBCO.Rendezvous
         /// <param name="password">Specifies the password that was used to protect the certificate and key.</param>
         public static void SetUserCertificateWithKey(string userCertificateWithKey, string password)
         {
-            System.IntPtr UserCertificateWithKey;
-            System.IntPtr Password;
+            System.IntPtr nativeUserCertificateWithKey;
+            System.IntPtr nativePassword;
 
             // The certificate and password buffers are freed whatever the native call returns.
-            UserCertificateWithKey = Environment.EncodeString(userCertificateWithKey);
-            Password = Environment.EncodeString(password);
-            Status rc = tibrvSecureDaemon_SetUserCertWithKey(UserCertificateWithKey, Password);
+            nativeUserCertificateWithKey = Environment.EncodeString(userCertificateWithKey);
+            nativePassword = Environment.EncodeString(password);
+            Status rc = tibrvSecureDaemon_SetUserCertWithKey(nativeUserCertificateWithKey, nativePassword);
 
-            System.Runtime.InteropServices.Marshal.FreeCoTaskMem(UserCertificateWithKey);
-            System.Runtime.InteropServices.Marshal.FreeCoTaskMem(Password);
+            System.Runtime.InteropServices.Marshal.FreeCoTaskMem(nativeUserCertificateWithKey);
+            System.Runtime.InteropServices.Marshal.FreeCoTaskMem(nativePassword);
 
             if (rc != Status.OK)
             {
@@ -96,24 +96,24 @@ namespace TIBCO.Rendezvous
         }
         public static void SetUserCertificateWithKey(byte[] userCertificateWithKeyBinaryFormat, string password)
         {
-            System.IntPtr UserCertificateWithKeyBinaryFormat;
+            System.IntPtr nativeUserCertificateWithKeyBinaryFormat;
             uint len;
-            System.IntPtr Password;
+            System.IntPtr nativePassword;
 
             // A null array throws NullReferenceException here, before any memory is allocated.
             len = (uint)userCertificateWithKeyBinaryFormat.Length;
             // The bytes are copied into an unmanaged block because the native call takes a pointer
             // and a byte count. An empty array gives a length of 0.
-            UserCertificateWithKeyBinaryFormat = System.Runtime.InteropServices.Marshal.AllocHGlobal(userCertificateWithKeyBinaryFormat.Length);
-            System.Runtime.InteropServices.Marshal.Copy(userCertificateWithKeyBinaryFormat, 0, UserCertificateWithKeyBinaryFormat, userCertificateWithKeyBinaryFormat.Length);
-            Password = Environment.EncodeString(password);
+            nativeUserCertificateWithKeyBinaryFormat = System.Runtime.InteropServices.Marshal.AllocHGlobal(userCertificateWithKeyBinaryFormat.Length);
+            System.Runtime.InteropServices.Marshal.Copy(userCertificateWithKeyBinaryFormat, 0, nativeUserCertificateWithKeyBinaryFormat, userCertificateWithKeyBinaryFormat.Length);
+            nativePassword = Environment.EncodeString(password);
 
-            Status rc = tibrvSecureDaemon_SetUserCertWithKeyBin(UserCertificateWithKeyBinaryFormat, len, Password);
+            Status rc = tibrvSecureDaemon_SetUserCertWithKeyBin(nativeUserCertificateWithKeyBinaryFormat, len, nativePassword);
 
             // Each buffer is released with the call that matches how it was allocated: FreeHGlobal
             // for AllocHGlobal, and FreeCoTaskMem for the encoded string.
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(UserCertificateWithKeyBinaryFormat);
-            System.Runtime.InteropServices.Marshal.FreeCoTaskMem(Password);
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(nativeUserCertificateWithKeyBinaryFormat);
+            System.Runtime.InteropServices.Marshal.FreeCoTaskMem(nativePassword);
 
             if (rc != Status.OK)
             {
@@ -122,18 +122,18 @@ namespace TIBCO.Rendezvous
         }
         public static void SetUserNameWithPassword(string username, string password)
         {
-            System.IntPtr UserName;
-            System.IntPtr Password;
+            System.IntPtr nativeUserName;
+            System.IntPtr nativePassword;
 
-            UserName = Environment.EncodeString(username);
-            Password = Environment.EncodeString(password);
+            nativeUserName = Environment.EncodeString(username);
+            nativePassword = Environment.EncodeString(password);
 
-            Status rc = tibrvSecureDaemon_SetUserNameWithPassword(UserName, Password);
+            Status rc = tibrvSecureDaemon_SetUserNameWithPassword(nativeUserName, nativePassword);
 
             // Both buffers are freed before the status is checked, so they are released even when
             // the call fails.
-            System.Runtime.InteropServices.Marshal.FreeCoTaskMem(Password);
-            System.Runtime.InteropServices.Marshal.FreeCoTaskMem(UserName);
+            System.Runtime.InteropServices.Marshal.FreeCoTaskMem(nativePassword);
+            System.Runtime.InteropServices.Marshal.FreeCoTaskMem(nativeUserName);
 
             if (rc != Status.OK)
             {
