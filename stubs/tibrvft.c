@@ -1,4 +1,4 @@
-/* Stand-in for the native fault-tolerance library (libtibrvft) that src/TibrvCFTGroupMember.cs
+/* Stand-in for the native fault-tolerance library (libtibrvft) that src/FTGroupMember.cs
  * and src/FTGroupMonitor.cs bind to. It is not that library: it was written for this project
  * from those callers (../shared/native-stand-in.md, section 7). A group is a group name on a
  * bus; its members are ranked by weight, then by who joined first, and the stand-in decides at
