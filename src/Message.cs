@@ -194,7 +194,7 @@ namespace TIBCO.Rendezvous
             // The handle starts at zero and CreateNativeMessage allocates it with initialSize. The
             // same lazy path is used by methods that find a zero handle.
             this.nativeMessage = IntPtr.Zero;
-            this.initialSize = (uint)initialSize;
+            this.initialSize = initialSize;
 
             CreateNativeMessage();
         }

@@ -208,7 +208,7 @@ public class MessageField {
                 
                 
                 // Only the value 1 maps to true. Any other native value reads as false.
-                data = (nativeField.data.boolData == 1) ? true : false;
+                data = nativeField.data.boolData == 1;
                 break;
             }
                 
@@ -975,8 +975,8 @@ public class MessageField {
         stEmptyNativeMessageField.data.ipaddr32Data = 0;
         stEmptyNativeMessageField.data.dateTimeData.secData = 0;
         stEmptyNativeMessageField.data.dateTimeData.nsecData = 0;
-        stEmptyNativeMessageField.id = (ushort)0;
-        stEmptyNativeMessageField.type = (byte)0;
+        stEmptyNativeMessageField.id = 0;
+        stEmptyNativeMessageField.type = 0;
     }
 } // End of class MessageField
 } // End of namespace TIBCO.Rendezvous

@@ -44,7 +44,6 @@ namespace TIBCO.Rendezvous
 			// allocated until destroy completes or creation fails, which pins this listener as
 			// reachable.
 			listenerHandle = GCHandle.Alloc(this);
-			listenerHandle.Target = this;
 			Status lastStatus = tibrvEvent_CreateVectorListener( out eventp,
 				queue.id, tibrvEventsCallbackDelegate,
 				transport.id, nativeSubject,
@@ -79,8 +78,8 @@ namespace TIBCO.Rendezvous
 			IntPtr closureIntPtr;
 			GCHandle gcHandle;
 			VectorListener listener;
-			Message[] msgs = new Message[(int)nrMessages];
-			for(int i=0; i<(long)nrMessages;i++)
+			Message[] msgs = new Message[nrMessages];
+			for(int i=0; i<nrMessages;i++)
 			{
 				msgs[i] = new Message(msgsHandle[i]);
 				// The source of each message is taken from its own closure, so it is the listener
