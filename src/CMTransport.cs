@@ -136,7 +136,7 @@ namespace TIBCO.Rendezvous
     /// <param name="syncLedger">Specifies whether or a syncLedger sweep is to be performed.</param>
     /// <param name="relayAgent">Specifies the network interface address or name to use to connect to the relay agent. Usually null.</param>
     public CMTransport(NetTransport netTransport, string cmName, bool requestOld, string ledgerName, bool syncLedger, string relayAgent)
-      : base(0)
+      : base(INVALID_TRANSPORT)
     {
       // The wrapped transport is held here so the managed NetTransport outlives this certified
       // transport, whose native handle refers to it.
@@ -176,7 +176,7 @@ namespace TIBCO.Rendezvous
     {
       // An id of 0 means creation failed or the completion callback already ran, so there is
       // nothing native left to destroy.
-      if (id != 0)
+      if (id != INVALID_TRANSPORT)
       {
         try
         {
@@ -575,7 +575,7 @@ namespace TIBCO.Rendezvous
       if (destroyedTransport != id)
         throw new RendezvousException(Status.InvalidTransport);
 
-      id = 0;
+      id = INVALID_TRANSPORT;
       if (autoReference.IsAllocated)
         autoReference.Free();
     }

@@ -283,7 +283,7 @@ namespace TIBCO.Rendezvous
     {
       // Clearing the id stops the finalizer from calling Destroy again once the native member is
       // gone.
-      nativeID = 0; // prepare this object for garbage collection
+      nativeID = INVALID_NATIVE_ID; // prepare this object for garbage collection
       if (autoReference.IsAllocated)
             autoReference.Free();
     }

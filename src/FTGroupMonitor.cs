@@ -164,7 +164,7 @@ namespace TIBCO.Rendezvous
 
     private void TibrvftMonitorOnComplete(uint nativeFTGroupMonitorID, System.IntPtr closure)
     {
-      nativeID = 0; // prepare this object for garbage collection
+      nativeID = INVALID_NATIVE_ID; // prepare this object for garbage collection
       if (autoReference.IsAllocated)
             autoReference.Free();
     }

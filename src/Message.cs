@@ -634,7 +634,7 @@ namespace TIBCO.Rendezvous
         /// <param name="fieldValue">The contents of the message field.</param>
         public void AddField(string fieldName, Message fieldValue)
         {
-            AddField(fieldName, fieldValue, 0);
+            AddField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -689,7 +689,7 @@ namespace TIBCO.Rendezvous
         /// <param name="fieldValue">The contents of the message field.</param>
         public void AddField(string fieldName, DateTime fieldValue)
         {
-            AddField(fieldName, fieldValue, 0);
+            AddField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -759,7 +759,7 @@ namespace TIBCO.Rendezvous
         /// <param name="fieldValue">The contents of the message field.</param>
         public void AddField(string fieldName, Opaque fieldValue)
         {
-            AddField(fieldName, fieldValue, 0);
+            AddField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -808,7 +808,7 @@ namespace TIBCO.Rendezvous
         /// <param name="fieldValue">The contents of the message field.</param>
         public void AddField(string fieldName, string fieldValue)
         {
-            AddField(fieldName, fieldValue, 0);
+            AddField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -858,7 +858,7 @@ namespace TIBCO.Rendezvous
         /// <param name="fieldValue">The contents of the message field.</param>
         public void AddField(string fieldName, bool fieldValue)
         {
-            AddField(fieldName, fieldValue, 0);
+            AddField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -906,7 +906,7 @@ namespace TIBCO.Rendezvous
         [CLSCompliant(false)]
         public void AddField(string fieldName, sbyte fieldValue)
         {
-            AddField(fieldName, fieldValue, 0);
+            AddField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -952,7 +952,7 @@ namespace TIBCO.Rendezvous
         /// <param name="fieldValue">The contents of the message field.</param>
         public void AddField(string fieldName, byte fieldValue)
         {
-            AddField(fieldName, fieldValue, 0);
+            AddField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -997,7 +997,7 @@ namespace TIBCO.Rendezvous
         /// <param name="fieldValue">The contents of the message field.</param>
         public void AddField(string fieldName, short fieldValue)
         {
-            AddField(fieldName, fieldValue, 0);
+            AddField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -1043,7 +1043,7 @@ namespace TIBCO.Rendezvous
         [CLSCompliant(false)]
         public void AddField(string fieldName, ushort fieldValue)
         {
-            AddField(fieldName, fieldValue, 0);
+            AddField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -1089,7 +1089,7 @@ namespace TIBCO.Rendezvous
         /// <param name="fieldValue">The contents of the message field.</param>
         public void AddField(string fieldName, int fieldValue)
         {
-            AddField(fieldName, fieldValue, 0);
+            AddField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -1135,7 +1135,7 @@ namespace TIBCO.Rendezvous
         [CLSCompliant(false)]
         public void AddField(string fieldName, uint fieldValue)
         {
-            AddField(fieldName, fieldValue, 0);
+            AddField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -1181,7 +1181,7 @@ namespace TIBCO.Rendezvous
         /// <param name="fieldValue">The contents of the message field.</param>
         public void AddField(string fieldName, long fieldValue)
         {
-            AddField(fieldName, fieldValue, 0);
+            AddField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -1227,7 +1227,7 @@ namespace TIBCO.Rendezvous
         [CLSCompliant(false)]
         public void AddField(string fieldName, ulong fieldValue)
         {
-            AddField(fieldName, fieldValue, 0);
+            AddField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -1273,7 +1273,7 @@ namespace TIBCO.Rendezvous
         /// <param name="fieldValue">The contents of the message field.</param>
         public void AddField(string fieldName, float fieldValue)
         {
-            AddField(fieldName, fieldValue, 0);
+            AddField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -1318,7 +1318,7 @@ namespace TIBCO.Rendezvous
         /// <param name="fieldValue">The contents of the message field.</param>
         public void AddField(string fieldName, double fieldValue)
         {
-            AddField(fieldName, fieldValue, 0);
+            AddField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -1363,7 +1363,7 @@ namespace TIBCO.Rendezvous
         /// <param name="fieldValue">The contents of the message field.</param>
         public void AddField(string fieldName, IPPort fieldValue)
         {
-            AddField(fieldName, fieldValue, 0);
+            AddField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -1408,7 +1408,7 @@ namespace TIBCO.Rendezvous
         /// <param name="fieldValue">The contents of the message field.</param>
         public void AddField(string fieldName, IPAddress fieldValue)
         {
-            AddField(fieldName, fieldValue, 0);
+            AddField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -1460,7 +1460,7 @@ namespace TIBCO.Rendezvous
         [CLSCompliant(false)]
         public void AddField(string fieldName, sbyte[] fieldValue)
         {
-            AddField(fieldName, fieldValue, 0);
+            AddField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -1507,7 +1507,7 @@ namespace TIBCO.Rendezvous
         /// <param name="fieldValue">The contents of the message field.</param>
         public void AddField(string fieldName, byte[] fieldValue)
         {
-            AddField(fieldName, fieldValue, 0);
+            AddField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -1553,7 +1553,7 @@ namespace TIBCO.Rendezvous
         /// <param name="fieldValue">The contents of the message field.</param>
         public void AddField(string fieldName, short[] fieldValue)
         {
-            AddField(fieldName, fieldValue, 0);
+            AddField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -1600,7 +1600,7 @@ namespace TIBCO.Rendezvous
         [CLSCompliant(false)]
         public void AddField(string fieldName, ushort[] fieldValue)
         {
-            AddField(fieldName, fieldValue, 0);
+            AddField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -1647,7 +1647,7 @@ namespace TIBCO.Rendezvous
         /// <param name="fieldValue">The contents of the message field.</param>
         public void AddField(string fieldName, int[] fieldValue)
         {
-            AddField(fieldName, fieldValue, 0);
+            AddField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -1694,7 +1694,7 @@ namespace TIBCO.Rendezvous
         [CLSCompliant(false)]
         public void AddField(string fieldName, uint[] fieldValue)
         {
-            AddField(fieldName, fieldValue, 0);
+            AddField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -1741,7 +1741,7 @@ namespace TIBCO.Rendezvous
         /// <param name="fieldValue">The contents of the message field.</param>
         public void AddField(string fieldName, long[] fieldValue)
         {
-            AddField(fieldName, fieldValue, 0);
+            AddField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -1788,7 +1788,7 @@ namespace TIBCO.Rendezvous
         [CLSCompliant(false)]
         public void AddField(string fieldName, ulong[] fieldValue)
         {
-            AddField(fieldName, fieldValue, 0);
+            AddField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -1835,7 +1835,7 @@ namespace TIBCO.Rendezvous
         /// <param name="fieldValue">The contents of the message field.</param>
         public void AddField(string fieldName, float[] fieldValue)
         {
-            AddField(fieldName, fieldValue, 0);
+            AddField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -1881,7 +1881,7 @@ namespace TIBCO.Rendezvous
         /// <param name="fieldValue">The contents of the message field.</param>
         public void AddField(string fieldName, double[] fieldValue)
         {
-            AddField(fieldName, fieldValue, 0);
+            AddField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -1927,7 +1927,7 @@ namespace TIBCO.Rendezvous
         /// <param name="fieldValue">The contents of the message field.</param>
         public void AddField(string fieldName, string[] fieldValue)
         {
-            AddField(fieldName, fieldValue, 0);
+            AddField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -1988,7 +1988,7 @@ namespace TIBCO.Rendezvous
         /// <param name="fieldValue">The contents of the message field.</param>
         public void AddField(string fieldName, Message[] fieldValue)
         {
-            AddField(fieldName, fieldValue, 0);
+            AddField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -2045,7 +2045,7 @@ namespace TIBCO.Rendezvous
         /// <param name="fieldValue">The contents of the message field.</param>
         public void AddField(string fieldName, XmlDocument fieldValue)
         {
-            AddField(fieldName, fieldValue, 0);
+            AddField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -2102,7 +2102,7 @@ namespace TIBCO.Rendezvous
         /// <param name="fieldValue"></param>
         public void AddStringAsXml(string fieldName, string fieldValue)
         {
-            AddStringAsXml(fieldName, fieldValue, 0);
+            AddStringAsXml(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -2150,7 +2150,7 @@ namespace TIBCO.Rendezvous
         /// <param name="fieldValue">The contents of the message field.</param>
         public void AddField(string fieldName, ICustomDataType fieldValue)
         {
-            AddField(fieldName, fieldValue, 0);
+            AddField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -2223,7 +2223,7 @@ namespace TIBCO.Rendezvous
         /// exchange protocol.</remarks>
         public MessageField GetField(string fieldName)
         {
-            return GetField(fieldName, 0);
+            return GetField(fieldName, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -2246,7 +2246,7 @@ namespace TIBCO.Rendezvous
                 // A field index of -1 and instance 0 select a lookup by name and id rather than by
                 // position.
                 MessageField returnField = 
-                    new MessageField(this, fieldName, fieldId, -1, 0);
+                    new MessageField(this, fieldName, fieldId, MessageField.NoSpecificIndex, MessageField.NoSpecificInstance);
                 // A field that resolves to no data is reported as null, the same as a missing
                 // field.
                 if (returnField.data == null)
@@ -2272,7 +2272,7 @@ namespace TIBCO.Rendezvous
         /// <returns>The value of the specified XML field as a <c>String</c>.</returns>
         public string GetXmlAsString(string fieldName)
         {
-            return GetXmlAsString(fieldName, 0);
+            return GetXmlAsString(fieldName, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -2380,7 +2380,7 @@ namespace TIBCO.Rendezvous
             {
                 // A null name with an explicit index selects the field by position, starting at 0.
                 MessageField returnField = new MessageField(
-                    this, null, 0, (long)fieldIndex, 0);
+                    this, null, MessageField.NoSpecificId, fieldIndex, MessageField.NoSpecificInstance);
                 if (returnField.data == null)
                     return null;
                 return returnField;
@@ -2412,7 +2412,7 @@ namespace TIBCO.Rendezvous
                 // A lookup by name with an instance number picks the n-th field of that name,
                 // counting from 0. The id is ignored, passed as 0.
                 MessageField returnField = new MessageField(
-                    this, fieldName, 0, -1, instanceNumber);
+                    this, fieldName, MessageField.NoSpecificId, MessageField.NoSpecificIndex, instanceNumber);
                 if (returnField.data == null)
                     return null;
                 return returnField;
@@ -2644,7 +2644,7 @@ namespace TIBCO.Rendezvous
         /// </remarks>
         public void UpdateField(string fieldName, Message fieldValue)
         {
-            UpdateField(fieldName, fieldValue, 0);
+            UpdateField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -2703,7 +2703,7 @@ namespace TIBCO.Rendezvous
         /// </remarks>
         public void UpdateField(string fieldName, DateTime fieldValue)
         {
-            UpdateField(fieldName, fieldValue, 0);
+            UpdateField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -2775,7 +2775,7 @@ namespace TIBCO.Rendezvous
         /// </remarks>
         public void UpdateField(string fieldName, Opaque fieldValue)
         {
-            UpdateField(fieldName, fieldValue, 0);
+            UpdateField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -2828,7 +2828,7 @@ namespace TIBCO.Rendezvous
         /// </remarks>
         public void UpdateField(string fieldName, string fieldValue)
         {
-            UpdateField(fieldName, fieldValue, 0);
+            UpdateField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -2883,7 +2883,7 @@ namespace TIBCO.Rendezvous
         [CLSCompliant(false)]
         public void UpdateField(string fieldName, bool fieldValue)
         {
-            UpdateField(fieldName, fieldValue, 0);
+            UpdateField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -2936,7 +2936,7 @@ namespace TIBCO.Rendezvous
         [CLSCompliant(false)]
         public void UpdateField(string fieldName, sbyte fieldValue)
         {
-            UpdateField(fieldName, fieldValue, 0);
+            UpdateField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -2988,7 +2988,7 @@ namespace TIBCO.Rendezvous
         /// </remarks>
         public void UpdateField(string fieldName, byte fieldValue)
         {
-            UpdateField(fieldName, fieldValue, 0);
+            UpdateField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -3039,7 +3039,7 @@ namespace TIBCO.Rendezvous
         /// </remarks>
         public void UpdateField(string fieldName, short fieldValue)
         {
-            UpdateField(fieldName, fieldValue, 0);
+            UpdateField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -3091,7 +3091,7 @@ namespace TIBCO.Rendezvous
         [CLSCompliant(false)]
         public void UpdateField(string fieldName, ushort fieldValue)
         {
-            UpdateField(fieldName, fieldValue, 0);
+            UpdateField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -3143,7 +3143,7 @@ namespace TIBCO.Rendezvous
         /// </remarks>
         public void UpdateField(string fieldName, int fieldValue)
         {
-            UpdateField(fieldName, fieldValue, 0);
+            UpdateField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -3195,7 +3195,7 @@ namespace TIBCO.Rendezvous
         [CLSCompliant(false)]
         public void UpdateField(string fieldName, uint fieldValue)
         {
-            UpdateField(fieldName, fieldValue, 0);
+            UpdateField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -3247,7 +3247,7 @@ namespace TIBCO.Rendezvous
         /// </remarks>
         public void UpdateField(string fieldName, long fieldValue)
         {
-            UpdateField(fieldName, fieldValue, 0);
+            UpdateField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -3299,7 +3299,7 @@ namespace TIBCO.Rendezvous
         [CLSCompliant(false)]
         public void UpdateField(string fieldName, ulong fieldValue)
         {
-            UpdateField(fieldName, fieldValue, 0);
+            UpdateField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -3351,7 +3351,7 @@ namespace TIBCO.Rendezvous
         /// </remarks>
         public void UpdateField(string fieldName, float fieldValue)
         {
-            UpdateField(fieldName, fieldValue, 0);
+            UpdateField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -3402,7 +3402,7 @@ namespace TIBCO.Rendezvous
         /// </remarks>
         public void UpdateField(string fieldName, double fieldValue)
         {
-            UpdateField(fieldName, fieldValue, 0);
+            UpdateField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -3453,7 +3453,7 @@ namespace TIBCO.Rendezvous
         /// </remarks>
         public void UpdateField(string fieldName, IPPort fieldValue)
         {
-            UpdateField(fieldName, fieldValue, 0);
+            UpdateField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -3504,7 +3504,7 @@ namespace TIBCO.Rendezvous
         /// </remarks>
         public void UpdateField(string fieldName, IPAddress fieldValue)
         {
-            UpdateField(fieldName, fieldValue, 0);
+            UpdateField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -3563,7 +3563,7 @@ namespace TIBCO.Rendezvous
         [CLSCompliant(false)]
         public void UpdateField(string fieldName, sbyte[] fieldValue)
         {
-            UpdateField(fieldName, fieldValue, 0);
+            UpdateField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -3616,7 +3616,7 @@ namespace TIBCO.Rendezvous
         /// </remarks>
         public void UpdateField(string fieldName, byte[] fieldValue)
         {
-            UpdateField(fieldName, fieldValue, 0);
+            UpdateField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -3668,7 +3668,7 @@ namespace TIBCO.Rendezvous
         /// </remarks>
         public void UpdateField(string fieldName, short[] fieldValue)
         {
-            UpdateField(fieldName, fieldValue, 0);
+            UpdateField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -3721,7 +3721,7 @@ namespace TIBCO.Rendezvous
         [CLSCompliant(false)]
         public void UpdateField(string fieldName, ushort[] fieldValue)
         {
-            UpdateField(fieldName, fieldValue, 0);
+            UpdateField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -3774,7 +3774,7 @@ namespace TIBCO.Rendezvous
         /// </remarks>
         public void UpdateField(string fieldName, int[] fieldValue)
         {
-            UpdateField(fieldName, fieldValue, 0);
+            UpdateField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -3827,7 +3827,7 @@ namespace TIBCO.Rendezvous
         [CLSCompliant(false)]
         public void UpdateField(string fieldName, uint[] fieldValue)
         {
-            UpdateField(fieldName, fieldValue, 0);
+            UpdateField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -3880,7 +3880,7 @@ namespace TIBCO.Rendezvous
         /// </remarks>
         public void UpdateField(string fieldName, long[] fieldValue)
         {
-            UpdateField(fieldName, fieldValue, 0);
+            UpdateField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -3933,7 +3933,7 @@ namespace TIBCO.Rendezvous
         [CLSCompliant(false)]
         public void UpdateField(string fieldName, ulong[] fieldValue)
         {
-            UpdateField(fieldName, fieldValue, 0);
+            UpdateField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -3986,7 +3986,7 @@ namespace TIBCO.Rendezvous
         /// </remarks>
         public void UpdateField(string fieldName, float[] fieldValue)
         {
-            UpdateField(fieldName, fieldValue, 0);
+            UpdateField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -4038,7 +4038,7 @@ namespace TIBCO.Rendezvous
         /// </remarks>
         public void UpdateField(string fieldName, double[] fieldValue)
         {
-            UpdateField(fieldName, fieldValue, 0);
+            UpdateField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -4090,7 +4090,7 @@ namespace TIBCO.Rendezvous
         /// </remarks>
         public void UpdateField(string fieldName, string[] fieldValue)
         {
-            UpdateField(fieldName, fieldValue, 0);
+            UpdateField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -4154,7 +4154,7 @@ namespace TIBCO.Rendezvous
         /// </remarks>
         public void UpdateField(string fieldName, Message[] fieldValue)
         {
-            UpdateField(fieldName, fieldValue, 0);
+            UpdateField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -4215,7 +4215,7 @@ namespace TIBCO.Rendezvous
         /// </remarks>
         public void UpdateField(string fieldName, XmlDocument fieldValue)
         {
-            UpdateField(fieldName, fieldValue, 0);
+            UpdateField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -4277,7 +4277,7 @@ namespace TIBCO.Rendezvous
         /// </remarks>
         public void UpdateField(string fieldName, ICustomDataType fieldValue)
         {
-            UpdateField(fieldName, fieldValue, 0);
+            UpdateField(fieldName, fieldValue, MessageField.NoSpecificId);
         }
 
         /// <summary>
@@ -4369,7 +4369,7 @@ namespace TIBCO.Rendezvous
         /// <param name="fieldName">The name of the field to be removed.</param>
         public void RemoveField(string fieldName)
         {
-            RemoveField(fieldName, 0);
+            RemoveField(fieldName, MessageField.NoSpecificId);
         }
 
         /// <summary>

@@ -48,7 +48,7 @@ namespace TIBCO.Rendezvous
 
         }
         // .NET constructor
-        public NetTransport() : base(0)
+        public NetTransport() : base(INVALID_TRANSPORT)
         {
             // The base is built with id 0. The real handle is stored only after a successful
             // create, so a failed create leaves id 0 and the finalizer skips Destroy.
@@ -64,7 +64,7 @@ namespace TIBCO.Rendezvous
             }
             id = transportId;
         }
-        public NetTransport(string service, string network, string daemon) : base(0)
+        public NetTransport(string service, string network, string daemon) : base(INVALID_TRANSPORT)
         {
             uint transportId;
             Status rc = Status.OK;
@@ -128,7 +128,7 @@ namespace TIBCO.Rendezvous
         /// </summary>
         ~NetTransport()
         {
-            if (id != 0)
+            if (id != INVALID_TRANSPORT)
             {
                 try
                 {

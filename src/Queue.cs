@@ -36,7 +36,7 @@ namespace TIBCO.Rendezvous
         /// <summary>
         /// The default queue wraps handle 1 directly, without a native create call.
         /// </summary>
-        internal static Queue defaultQueue = new Queue(1);
+        internal static Queue defaultQueue = new Queue(DEFAULT_QUEUE);
 
         /// <summary>
         /// This handle pins the queue while a native destroy is pending, so OnComplete can still
@@ -196,7 +196,7 @@ namespace TIBCO.Rendezvous
         public void Dispatch()
         {
             // A timeout of -1 blocks until an event arrives.
-            this.TimedDispatch(-1);
+            this.TimedDispatch(TimeoutValue.WaitForever);
         }
 
         /// <summary>
@@ -261,7 +261,7 @@ namespace TIBCO.Rendezvous
         public bool Poll()
         {
             // A zero timeout returns at once, whether or not an event was dispatched.
-            return(this.TimedDispatch(0.0));
+            return(this.TimedDispatch(TimeoutValue.NoWait));
         }
         /// <value>
         /// Returns the number of events on the queue.

@@ -116,7 +116,7 @@ namespace TIBCO.Rendezvous
         public void Dispatch()
         {
             // A timeout of -1 blocks until an event arrives on any queue in the group.
-            this.TimedDispatch(-1);
+            this.TimedDispatch(TimeoutValue.WaitForever);
         }
 
         /// <summary>
@@ -156,7 +156,7 @@ namespace TIBCO.Rendezvous
         /// </summary>
         public bool Poll()
         {
-            return(this.TimedDispatch(0.0));
+            return(this.TimedDispatch(TimeoutValue.NoWait));
         }
 
         /// <summary>
